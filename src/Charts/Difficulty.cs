@@ -1,0 +1,12 @@
+namespace Rhythm.Core.Charts;
+
+/// <summary>
+/// Declared from easiest to hardest.
+/// </summary>
+public enum Difficulty
+{
+    Easy,
+    Medium,
+    Hard,
+    Expert
+}

@@ -1,0 +1,10 @@
+namespace Rhythm.Core.Charts;
+
+public enum Instrument
+{
+    Guitar,
+    GuitarCoop,
+    Rhythm,
+    Bass,
+    Keys
+}
