@@ -1,3 +1,5 @@
+using Rhythm.Core.Gameplay;
+
 namespace Rhythm.Core.Storage;
 
 /// <summary>

@@ -1,0 +1,100 @@
+using System.Numerics;
+using Rhythm.Core.Charts;
+
+namespace Rhythm.Core.Gameplay;
+
+/// <summary>One recorded or live input: the frets now held (Fret), or a strum with the frets held (Strum).</summary>
+public readonly record struct PlayInput(double TimeMs, PlayInputKind Kind, FretMask Frets);
+
+/// <summary>
+/// Judges one play of one part. Inputs arrive in time order; the engine keeps which notes are
+/// judged and the counters in <see cref="State"/>. The same rules serve live play and replay
+/// checking, so a replay re-fed here reproduces what the game credited.
+/// </summary>
+public sealed class PlayEngine
+{
+    private readonly IReadOnlyList<Note> _notes;
+    private readonly NoteKind[] _kinds;
+    private readonly bool[] _judged;
+    private int _next;                  // every note before this one is judged
+    private FretMask _held;
+
+    public ScoreState State { get; } = new();
+    /// <summary>Hit windows in ms either side of a note's time, narrowing as the overall difficulty rises.</summary>
+    public double GreatWindowMs { get; }
+    public double OkWindowMs { get; }
+    public double MehWindowMs { get; }
+
+    public PlayEngine(NoteTrack track, long hopoThresholdTicks, double overallDifficulty)
+    {
+        _notes = track.Notes;
+        _kinds = NoteKinds.Classify(_notes, hopoThresholdTicks);
+        _judged = new bool[_notes.Count];
+        GreatWindowMs = 80 - 6 * overallDifficulty;
+        OkWindowMs = 140 - 8 * overallDifficulty;
+        MehWindowMs = 200 - 10 * overallDifficulty;
+    }
+
+    public void Input(PlayInput input)
+    {
+        // Notes whose last chance has passed are missed before the input is looked at.
+        while (_next < _notes.Count && (_judged[_next] || input.TimeMs > _notes[_next].TimeMs + MehWindowMs))
+        {
+            if (!_judged[_next]) Judge(_next, Judgement.Miss);
+            _next++;
+        }
+        // The earliest unjudged note whose window has opened; earlier ones were just missed.
+        int target = _next < _notes.Count && _notes[_next].TimeMs - MehWindowMs <= input.TimeMs ? _next : -1;
+
+        if (input.Kind == PlayInputKind.Strum)
+        {
+            if (target >= 0 && Matches(_notes[target], _held)) Hit(target, input.TimeMs);
+            else { State.Overstrums++; State.Combo = 0; }
+            return;
+        }
+
+        _held = input.Frets;
+        // Taps, and HOPOs while the combo holds, are played by the fretting hand alone.
+        if (target >= 0 && (_kinds[target] == NoteKind.Tap || (_kinds[target] == NoteKind.Hopo && State.Combo > 0))
+            && Matches(_notes[target], _held))
+            Hit(target, input.TimeMs);
+    }
+
+    /// <summary>Ends the play: every note still unjudged is a miss.</summary>
+    public void Finish()
+    {
+        for (; _next < _notes.Count; _next++)
+            if (!_judged[_next]) Judge(_next, Judgement.Miss);
+    }
+
+    /// <summary>
+    /// A chord needs exactly its frets; a single note its fret as the highest held (lower frets may
+    /// rest on the neck, anchoring); an open note no fret at all.
+    /// </summary>
+    private static bool Matches(Note note, FretMask held)
+    {
+        if (note.Frets == FretMask.None) return held == FretMask.None;
+        if (note.IsChord) return held == note.Frets;
+        return held != FretMask.None && 1 << BitOperations.Log2((uint)held) == (int)note.Frets;
+    }
+
+    private void Hit(int index, double timeMs)
+    {
+        double error = Math.Abs(timeMs - _notes[index].TimeMs);
+        Judge(index, error <= GreatWindowMs ? Judgement.Great : error <= OkWindowMs ? Judgement.Ok : Judgement.Meh);
+    }
+
+    private void Judge(int index, Judgement judgement)
+    {
+        _judged[index] = true;
+        switch (judgement)
+        {
+            case Judgement.Great: State.Great++; break;
+            case Judgement.Ok: State.Ok++; break;
+            case Judgement.Meh: State.Meh++; break;
+            default: State.Miss++; State.Combo = 0; return;
+        }
+        State.Score += (int)judgement;
+        State.MaxCombo = Math.Max(State.MaxCombo, ++State.Combo);
+    }
+}
