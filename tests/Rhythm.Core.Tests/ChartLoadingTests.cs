@@ -48,7 +48,7 @@ public class ChartLoadingTests
         {
             var on = new NoteOnEvent(tick, 1, number, 100, length);
             midi.AddEvent(on, 1);
-            midi.AddEvent(on.OffEvent, 1);
+            midi.AddEvent(on.OffEvent!, 1);
         }
         Note(0, 96, 480);           // Expert green, held a beat
         Note(480, 97, 100);         // red, shorter than a third of a beat: no sustain
