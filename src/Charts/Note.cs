@@ -20,7 +20,7 @@ public sealed class Note
     public NoteForcing Forcing { get; internal set; }
 
     /// <summary>True when two or more frets sound together.</summary>
-    public bool IsChord => BitOperations.PopCount((uint)Frets) > 1;
+    internal bool IsChord => BitOperations.PopCount((uint)Frets) > 1;
 
     /// <summary>Sustain length in ticks of one lane (<see cref="Lane"/>); 0 when it doesn't ring on.</summary>
     public long GetSustainTicks(int lane) => _sustainTicks[lane];

@@ -20,31 +20,29 @@ public sealed class PlayEngine
     private FretMask _held;
 
     public ScoreState State { get; } = new();
-    /// <summary>Hit windows in ms either side of a note's time, narrowing as the overall difficulty rises.</summary>
-    public double GreatWindowMs { get; }
-    public double OkWindowMs { get; }
-    public double MehWindowMs { get; }
+    // Hit windows in ms either side of a note's time, narrowing as the overall difficulty rises.
+    private readonly double _greatWindowMs, _okWindowMs, _mehWindowMs;
 
     public PlayEngine(NoteTrack track, long hopoThresholdTicks, double overallDifficulty)
     {
         _notes = track.Notes;
         _kinds = NoteKinds.Classify(_notes, hopoThresholdTicks);
         _judged = new bool[_notes.Count];
-        GreatWindowMs = 80 - 6 * overallDifficulty;
-        OkWindowMs = 140 - 8 * overallDifficulty;
-        MehWindowMs = 200 - 10 * overallDifficulty;
+        _greatWindowMs = 80 - 6 * overallDifficulty;
+        _okWindowMs = 140 - 8 * overallDifficulty;
+        _mehWindowMs = 200 - 10 * overallDifficulty;
     }
 
     public void Input(PlayInput input)
     {
         // Notes whose last chance has passed are missed before the input is looked at.
-        while (_next < _notes.Count && (_judged[_next] || input.TimeMs > _notes[_next].TimeMs + MehWindowMs))
+        while (_next < _notes.Count && (_judged[_next] || input.TimeMs > _notes[_next].TimeMs + _mehWindowMs))
         {
             if (!_judged[_next]) Judge(_next, Judgement.Miss);
             _next++;
         }
         // The earliest unjudged note whose window has opened; earlier ones were just missed.
-        int target = _next < _notes.Count && _notes[_next].TimeMs - MehWindowMs <= input.TimeMs ? _next : -1;
+        int target = _next < _notes.Count && _notes[_next].TimeMs - _mehWindowMs <= input.TimeMs ? _next : -1;
 
         if (input.Kind == PlayInputKind.Strum)
         {
@@ -81,7 +79,7 @@ public sealed class PlayEngine
     private void Hit(int index, double timeMs)
     {
         double error = Math.Abs(timeMs - _notes[index].TimeMs);
-        Judge(index, error <= GreatWindowMs ? Judgement.Great : error <= OkWindowMs ? Judgement.Ok : Judgement.Meh);
+        Judge(index, error <= _greatWindowMs ? Judgement.Great : error <= _okWindowMs ? Judgement.Ok : Judgement.Meh);
     }
 
     private void Judge(int index, Judgement judgement)

@@ -63,6 +63,9 @@ public sealed class PlayerDb : IDisposable
         "overall_difficulty, stars, technique, speed, flow, star_version, pp, pp_version, game_version, " +
         "calibration_offset_ms, source, replay_id, checksum";
 
+    private static readonly string Insert =
+        $"INSERT INTO plays ({Columns}) VALUES ({string.Join(", ", Columns.Split(',').Select(_ => "?"))})";
+
     private readonly SqliteConnection _connection;
 
     public PlayerDb(string path)
@@ -91,7 +94,7 @@ public sealed class PlayerDb : IDisposable
             play.ReplayId = _connection.LastInsertRowId;
             play.Checksum = play.ComputeChecksum(replay);
         }
-        _connection.Execute($"INSERT INTO plays ({Columns}) VALUES ({string.Join(", ", Enumerable.Repeat("?", 33))})",
+        _connection.Execute(Insert,
             play.PlayedAtUtc.Ticks, play.ChartHash, play.SongName, play.SongArtist, play.Instrument, play.Difficulty,
             play.Pool, play.Mods, play.Completed, play.PlayedMs, play.Score, play.Accuracy, play.Great, play.Ok,
             play.Meh, play.Miss, play.Overstrums, play.Pauses, play.MaxCombo, play.NoteCount, play.OverallDifficulty,
