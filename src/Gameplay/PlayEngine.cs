@@ -15,8 +15,8 @@ public sealed class PlayEngine
 {
     private readonly IReadOnlyList<Note> _notes;
     private readonly NoteKind[] _kinds;
-    private readonly bool[] _judged;
-    private int _next;                  // every note before this one is judged
+    // Notes are judged in order, so every note before this one is judged and none after it.
+    private int _next;
     private FretMask _held;
 
     public ScoreState State { get; } = new();
@@ -27,7 +27,6 @@ public sealed class PlayEngine
     {
         _notes = track.Notes;
         _kinds = NoteKinds.Classify(_notes, hopoThresholdTicks);
-        _judged = new bool[_notes.Count];
         _greatWindowMs = 80 - 6 * overallDifficulty;
         _okWindowMs = 140 - 8 * overallDifficulty;
         _mehWindowMs = 200 - 10 * overallDifficulty;
@@ -36,33 +35,28 @@ public sealed class PlayEngine
     public void Input(PlayInput input)
     {
         // Notes whose last chance has passed are missed before the input is looked at.
-        while (_next < _notes.Count && (_judged[_next] || input.TimeMs > _notes[_next].TimeMs + _mehWindowMs))
-        {
-            if (!_judged[_next]) Judge(_next, Judgement.Miss);
-            _next++;
-        }
-        // The earliest unjudged note whose window has opened; earlier ones were just missed.
-        int target = _next < _notes.Count && _notes[_next].TimeMs - _mehWindowMs <= input.TimeMs ? _next : -1;
+        while (_next < _notes.Count && input.TimeMs > _notes[_next].TimeMs + _mehWindowMs) Judge(Judgement.Miss);
+        // The earliest unjudged note, when its window has opened.
+        bool inReach = _next < _notes.Count && _notes[_next].TimeMs - _mehWindowMs <= input.TimeMs;
 
         if (input.Kind == PlayInputKind.Strum)
         {
-            if (target >= 0 && Matches(_notes[target], _held)) Hit(target, input.TimeMs);
+            if (inReach && Matches(_notes[_next], _held)) Hit(input.TimeMs);
             else { State.Overstrums++; State.Combo = 0; }
             return;
         }
 
         _held = input.Frets;
         // Taps, and HOPOs while the combo holds, are played by the fretting hand alone.
-        if (target >= 0 && (_kinds[target] == NoteKind.Tap || (_kinds[target] == NoteKind.Hopo && State.Combo > 0))
-            && Matches(_notes[target], _held))
-            Hit(target, input.TimeMs);
+        if (inReach && (_kinds[_next] == NoteKind.Tap || (_kinds[_next] == NoteKind.Hopo && State.Combo > 0))
+            && Matches(_notes[_next], _held))
+            Hit(input.TimeMs);
     }
 
     /// <summary>Ends the play: every note still unjudged is a miss.</summary>
     public void Finish()
     {
-        for (; _next < _notes.Count; _next++)
-            if (!_judged[_next]) Judge(_next, Judgement.Miss);
+        while (_next < _notes.Count) Judge(Judgement.Miss);
     }
 
     /// <summary>
@@ -76,15 +70,15 @@ public sealed class PlayEngine
         return held != FretMask.None && 1 << BitOperations.Log2((uint)held) == (int)note.Frets;
     }
 
-    private void Hit(int index, double timeMs)
+    private void Hit(double timeMs)
     {
-        double error = Math.Abs(timeMs - _notes[index].TimeMs);
-        Judge(index, error <= _greatWindowMs ? Judgement.Great : error <= _okWindowMs ? Judgement.Ok : Judgement.Meh);
+        double error = Math.Abs(timeMs - _notes[_next].TimeMs);
+        Judge(error <= _greatWindowMs ? Judgement.Great : error <= _okWindowMs ? Judgement.Ok : Judgement.Meh);
     }
 
-    private void Judge(int index, Judgement judgement)
+    private void Judge(Judgement judgement)
     {
-        _judged[index] = true;
+        _next++;
         switch (judgement)
         {
             case Judgement.Great: State.Great++; break;
