@@ -177,7 +177,9 @@ public sealed class SqliteConnection : IDisposable
     public SqliteReader Query(string sql, params object?[] args)
     {
         var statement = Prepare(sql);
-        statement.Bind(args);
+        // Until the reader owns the statement, a failed bind must finalize it here.
+        try { statement.Bind(args); }
+        catch { statement.Dispose(); throw; }
         return new SqliteReader(statement, ownsStatement: true);
     }
 

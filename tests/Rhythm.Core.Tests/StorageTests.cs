@@ -43,6 +43,13 @@ public class StorageTests
         var e = Assert.Throws<SqliteException>(() => db.Execute("INSERT INTO missing VALUES (1)"));
         Assert.Contains("no such table", e.Message);
         Assert.Throws<ArgumentException>(() => db.Execute("SELECT ?", DateTime.Now));
+
+        // A query whose argument can't be bound must still finalize its statement, or closing the
+        // connection leaves the database file open.
+        Assert.Throws<ArgumentException>(() => db.Query("SELECT ?", DateTime.Now));
+        db.Dispose();
+        Assert.DoesNotContain(Path.Combine(dir.Path, "t.db"),
+            new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Select(f => f.LinkTarget));
     }
 
     [Fact]
