@@ -58,9 +58,9 @@ public static class PerformanceCalculator
         double overall = play.OverallDifficulty;
 
         // Combo is capped at the note count, so an inflated combo cannot lift the scale above 1.
-        result.ComboScale  = Math.Min(1.0, Math.Pow(Math.Min(play.MaxCombo, play.NoteCount) / n, 0.8));
+        result.ComboScale  = Math.Min(1.0, Math.Pow(Math.Min(play.MaxCombo, play.NoteCount) / n, PerformanceTuning.ComboExponent));
         // Each miss keeps 97% of the value: 10 misses leave about 0.74.
-        result.MissPenalty = Math.Pow(0.97, play.Miss);
+        result.MissPenalty = Math.Pow(PerformanceTuning.MissPenaltyBase, play.Miss);
 
         // 0.95 at zero notes, 1.35 at 2000, then a log term: 20000 notes give 1.85.
         result.LengthBonus = 0.95 + 0.4 * Math.Min(1.0, n / 2000.0) + (n > 2000.0 ? Math.Log10(n / 2000.0) * 0.5 : 0.0);
@@ -69,7 +69,7 @@ public static class PerformanceCalculator
         result.AccuracyScale = (0.95 + overall * overall / 750.0) * Math.Pow(accuracy, (14.5 - Math.Max(overall, 8.0)) / 2.0);
 
         double scale = result.ComboScale * result.MissPenalty * result.LengthBonus * result.AccuracyScale;
-        if ((play.Mods & Mods.Hidden) != 0) scale *= 1.04;
+        if ((play.Mods & Mods.Hidden) != 0) scale *= PerformanceTuning.HiddenSkillBonus;
 
         // Every skill gets the same scale, so combo, misses and length affect them all alike.
         result.Technique = SkillToPerformance(difficulty.Technique) * scale;
@@ -80,13 +80,14 @@ public static class PerformanceCalculator
         result.Accuracy  = Math.Pow(1.52163, overall) * Math.Pow(accuracy, 24.0) * 2.83
             * Math.Min(1.15, Math.Pow(n / 1000.0, 0.3));
 
-        const double exponent = 2.0;
+        const double exponent = PerformanceTuning.SkillCombinePower;
         // Skills combine as a Euclidean norm, so the largest skill dominates but the others still
         // add.
-        double aimless = Math.Pow(Math.Pow(result.Technique, exponent) + Math.Pow(result.Speed, exponent)
-                                                                       + Math.Pow(result.Flow, exponent), 1.0 / exponent);
-        const double combine = 1.1;
-        result.Total = Math.Pow(Math.Pow(aimless, combine) + Math.Pow(result.Accuracy, combine), 1.0 / combine) * 1.12;
+        double skills = Math.Pow(Math.Pow(result.Technique, exponent) + Math.Pow(result.Speed, exponent)
+                                                                      + Math.Pow(result.Flow, exponent), 1.0 / exponent);
+        const double combine = PerformanceTuning.FinalCombinePower;
+        result.Total = Math.Pow(Math.Pow(skills, combine) + Math.Pow(result.Accuracy, combine), 1.0 / combine)
+            * PerformanceTuning.FinalMultiplier;
         return result;
     }
 
@@ -105,5 +106,5 @@ public static class PerformanceCalculator
     /// A skill in difficulty terms turned into a playing skill.
     /// </summary>
     public static double SkillToPerformance(double stars)
-        => Math.Pow(5.0 * Math.Max(1.0, stars / 0.0675) - 4.0, 3.0) / 100000.0;
+        => Math.Pow(5.0 * Math.Max(1.0, stars / DifficultyTuning.StarScale) - 4.0, 3.0) / 100000.0;
 }
