@@ -144,7 +144,7 @@ public static class LibraryReport
             Mix((byte)n.Frets | (n.IsOpen ? 0x100L : 0) | (n.IsTap ? 0x200L : 0) | ((long)(byte)n.Forcing << 10), ref h);
             // Six lanes of sustain, one per fret plus open; a change in any one lane changes the
             // signature.
-            for (int l = 0; l < 6; l++) Mix(n.GetSustainTicks(l), ref h);
+            for (int l = 0; l < Lane.Count; l++) Mix(n.GetSustainTicks(l), ref h);
         }
         // Mixes in the count too, so a chart is not confused with one that merely shares its
         // prefix.
@@ -317,7 +317,7 @@ public static class LibraryReport
         public double? SpearmanVsIni;
         public int IniPairs;
         public TimeSpan Elapsed;
-        public string Version = "v2";
+        public string Version = DifficultyCalculator.Version;
         public List<Row> Rows = new();
         public List<Violation> Violations = new();
         public List<Duplicate> Duplicates = new();
