@@ -51,7 +51,7 @@ public sealed class TempoMap
     private double TicksToMs(long ticks, double msPerBeat)
     {
         // Multiply before dividing so partial beats keep their fraction.
-        return (double)ticks * msPerBeat / Resolution;
+        return ticks * msPerBeat / Resolution;
     }
 
     // Largest index whose Tick <= the given tick; valid because _changes[0].Tick == 0.

@@ -42,7 +42,6 @@ namespace Rhythm.Core.Library
         public static string Hash(byte[] chartBytes, Charts.SongIni ini)
         {
             var header = new StringBuilder();
-            byte[] headerBytes;
             // The leading NUL and version string separate the header from the chart bytes, and a
             // new HashVersion changes every hash.
             header.Append('\0').Append(HashVersion).Append('\n');
@@ -55,7 +54,7 @@ namespace Rhythm.Core.Library
             }
             // Input buffer + final block instead of one copied array: chart file + header, hashed
             // in place.
-            headerBytes = Encoding.UTF8.GetBytes(header.ToString());
+            byte[] headerBytes = Encoding.UTF8.GetBytes(header.ToString());
             using var sha = SHA256.Create();
             // The chart bytes are hashed first and the header last; swapping the order would
             // change every stored hash.

@@ -79,7 +79,7 @@ namespace Rhythm.Core.Library
                 // Dot-folders are skipped by name before the attribute read, which covers hidden
                 // folders on systems without a Hidden attribute.
                 if (string.IsNullOrEmpty(name) || name.StartsWith(".")) continue;
-                try { if (((File.GetAttributes(d) & (FileAttributes.Hidden | FileAttributes.System)) != 0)) continue; }
+                try { if ((File.GetAttributes(d) & (FileAttributes.Hidden | FileAttributes.System)) != 0) continue; }
                 catch (Exception) { continue; }
                 // IsSong costs one chart lookup per listed child, which is the per-folder I/O of
                 // this listing.

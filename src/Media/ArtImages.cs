@@ -196,7 +196,7 @@ namespace Rhythm.Core.Media
         /// key is its size and time, and the rest of it is a cache version, so that changing what
         /// the thumbnail looks like invalidates every one cached even though no source changed.
         /// </summary>
-        public string Key(string path, long length, System.DateTime modifiedUtc)
+        public string Key(string path, long length, DateTime modifiedUtc)
         {
             using var sha = SHA1.Create();
             byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(

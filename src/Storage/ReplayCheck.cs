@@ -24,7 +24,7 @@ public static class ReplayCheck
         // propagates to the caller.
         Replay replay;
         try { replay = Replay.FromBytes(replayBytes); }
-        catch (System.IO.InvalidDataException e) { return Fail(Outcome.Unreadable, e.Message); }
+        catch (InvalidDataException e) { return Fail(Outcome.Unreadable, e.Message); }
 
         // The same chart, byte for byte. (The library's per-part hashes cover MORE than the notes: scroll-speed,
         // annotation and measure events and the music offset change what the part plays like, and a hash that
@@ -40,8 +40,8 @@ public static class ReplayCheck
         var chart = Charts.ChartLoader.LoadFolder(songFolder);
         // Instrument and difficulty are stored as names; a name the current enums no longer parse,
         // or a part the chart lacks, is reported as a chart change rather than thrown.
-        if (!System.Enum.TryParse<Charts.Instrument>(replay.Instrument, out var instrument)
-            || !System.Enum.TryParse<Charts.Difficulty>(replay.Difficulty, out var difficulty)
+        if (!Enum.TryParse<Charts.Instrument>(replay.Instrument, out var instrument)
+            || !Enum.TryParse<Charts.Difficulty>(replay.Difficulty, out var difficulty)
             || !chart.TryGetTrack(instrument, difficulty, out var track))
             return Fail(Outcome.ChartChanged, $"the chart has no {replay.Difficulty} {replay.Instrument} part");
 

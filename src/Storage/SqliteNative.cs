@@ -203,7 +203,7 @@ public sealed class SqliteConnection : IDisposable
 
     public int UserVersion
     {
-        get => (int)Scalar<long>("PRAGMA user_version")!;
+        get => (int)Scalar<long>("PRAGMA user_version");
         // The value is interpolated into the SQL; as an int it can only format as digits.
         set => Execute($"PRAGMA user_version = {value}");     // a numeric literal — can't be a bind parameter
     }
@@ -222,7 +222,7 @@ public sealed class SqliteConnection : IDisposable
     /// </summary>
     internal static IEnumerable<string> SplitStatements(string sql)
     {
-        var current = new System.Text.StringBuilder();
+        var current = new StringBuilder();
         char quote = '\0';                      // a ' or " we're inside of
         for (var i = 0; i < sql.Length; i++)
         {

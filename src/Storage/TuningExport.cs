@@ -118,7 +118,7 @@ public static class TuningExport
     /// Every non-null text field is quoted with inner quotes doubled, so commas and newlines in
     /// names survive; null becomes an empty field.
     /// </summary>
-    private static string? Csv(string? s) => s is null ? "" : "\"" + s.Replace("\"", "\"\"") + "\"";
+    private static string Csv(string? s) => s is null ? "" : "\"" + s.Replace("\"", "\"\"") + "\"";
 
     public sealed class Summary
     {
